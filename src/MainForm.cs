@@ -332,7 +332,7 @@ namespace QL2
 			
 			//status_label
 			int tn = this.nasbtn_tablelayoutpanel.Location.Y;
-			int tm = this.nasbtn_tablelayoutpanel.Height;
+			int tm = Math.Max(this.nasbtn_tablelayoutpanel.Height, this.nasbtn_tablelayoutpanel.PreferredSize.Height);
 			int tBPadding = 10;
 			int height_start = 0;
 			// The status row is placed 10 pixels below wherever the button panel ends, so it moves
