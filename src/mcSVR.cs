@@ -128,7 +128,7 @@ namespace QL2
             Int32 len = 0;
             Boolean isNas2 = false;
 
-            len = (Int32)bbuf.PopByte();
+            len = bbuf.PopByte();
 
             // A first byte of 0x0F marks a version-2 packet. It has no reserved fields and no
             // manager block and is accepted without a vendor check.
@@ -145,22 +145,21 @@ namespace QL2
                 //reserved data
                 for (count_1 = 0; count_1 < 5; count_1++)
                 {
-                    len = (Int32)bbuf.PopByte();
+                    len = bbuf.PopByte();
                     bbuf.SetPosition(bbuf.Position + len);
                 }
             }
             // T-code
-            len = (Int32)bbuf.PopByte();
-            byte[] b = new byte[len];
-            b = bbuf.PopByteArray(len);
+            len = bbuf.PopByte();
+            byte[] b = bbuf.PopByteArray(len);
             hn = Encoding.ASCII.GetString(b, 0, len);
             if (isNas2 == false)
             {
                 //Reserved Data
-                len = (Int32)bbuf.PopByte();
+                len = bbuf.PopByte();
                 bbuf.SetPosition(bbuf.Position + len);
                 // app Manager Status Info Data
-                len = (Int32)bbuf.PopByte();
+                len = bbuf.PopByte();
                 if (len > 0)
                 {
                     for (count_1 = 0; count_1 < len; count_1++)
@@ -191,7 +190,7 @@ namespace QL2
             }
 
             // NIC Status Info Data
-            len = (Int32)bbuf.PopByte();
+            len = bbuf.PopByte();
             for (count_1 = 0; count_1 < len; count_1++)
             {
                 ip = ethInfoDecode(found);
@@ -215,19 +214,18 @@ namespace QL2
             Boolean found = false;
 
             // application Name
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);		    // Application Name
 
             // Version
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);	    // Version
 
             // Vendor
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
             {
-                buffer = new byte[len];
                 buffer = bbuf.PopByteArray(len);
                 vendor = Encoding.ASCII.GetString(buffer, 0, len);
             }
@@ -244,10 +242,10 @@ namespace QL2
             }
 
             // install_path
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);	        // install_path
 
-            cnt = (byte)bbuf.PopByte();
+            cnt = bbuf.PopByte();
             for (count_1 = 0; count_1 < cnt; count_1++)
             {
                 appMgrInfoDecode_2();
@@ -256,7 +254,7 @@ namespace QL2
             // Each nested level ends with 3 reserved bytes, then a length-prefixed vendor_data
             // field.
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data
             return found;
         }
@@ -266,31 +264,31 @@ namespace QL2
             byte count_1, len, cnt;
 
             // name
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
             // version
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // title
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // JAR
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
-            cnt = (byte)bbuf.PopByte();
+            cnt = bbuf.PopByte();
             for (count_1 = 0; count_1 < cnt; count_1++)
             {
                 appMgrInfoDecode_3();
             }
 
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
-            len = (byte)bbuf.PopByte();                     // vendor_data len
+            len = bbuf.PopByte();                           // vendor_data len
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data
         }
 
@@ -299,31 +297,31 @@ namespace QL2
             byte count_1, len, cnt;
 
             // launch path
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
             // juice port
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // total juice byte
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // address
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
-            cnt = (byte)bbuf.PopByte();
+            cnt = bbuf.PopByte();
             for (count_1 = 0; count_1 < cnt; count_1++)
             {
                 appMgrInfoDecode_4();
             }
 
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
-            len = (byte)bbuf.PopByte();                     // vendor_data len
+            len = bbuf.PopByte();                           // vendor_data len
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data
         }
 
@@ -332,30 +330,30 @@ namespace QL2
             byte count_1, len, cnt;
 
             // name
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
             // type
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // priority
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             if (len > 0)
                 bbuf.SetPosition(bbuf.Position + len);
 
             // value
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len);
 
-            cnt = (byte)bbuf.PopByte();
+            cnt = bbuf.PopByte();
             for (count_1 = 0; count_1 < cnt; count_1++)
             {
             }
 
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
-            len = (byte)bbuf.PopByte();                     // vendor_data len
+            len = bbuf.PopByte();                           // vendor_data len
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data 
         }
 
@@ -369,14 +367,13 @@ namespace QL2
             byte len;
             String ipaddr = null;
 
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len); 	// Eth name
-            len = (byte)bbuf.PopByte();
+            len = bbuf.PopByte();
             bbuf.SetPosition(bbuf.Position + len); 	// Eth Desc
-            len = (byte)bbuf.PopByte();
-            len = (byte)bbuf.PopByte();			// len
-            byte[] buffer = new byte[len];
-            buffer = bbuf.PopByteArray(len);
+            len = bbuf.PopByte();
+            len = bbuf.PopByte();			// len
+            byte[] buffer = bbuf.PopByteArray(len);
             ipaddr = Encoding.ASCII.GetString(buffer, 0, len);
             bbuf.SetPosition(bbuf.Position + len);
 
