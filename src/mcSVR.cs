@@ -47,7 +47,7 @@ namespace QL2
         {
             get
             {
-                return order;
+                return hosts;
             }
         }
         Thread svr_thread;
@@ -57,7 +57,7 @@ namespace QL2
             multiep = svr_multiep;
             iep = svr_iep;
             ms = svr_ms;
-            order = new string[MAX_LISTS];
+            hosts = new string[MAX_LISTS];
         }
 
         public void svrStart()
@@ -119,7 +119,7 @@ namespace QL2
         private void pktDecode()
         {
             bbuf = new ByteBuffer(buf);
-            Int32 count_1 = 0;
+            Int32 i = 0;
             String hn = null;
             Boolean pNASmanager = false;
             String ip = null;
@@ -143,7 +143,7 @@ namespace QL2
             if (isNas2 == false)
             {
                 //reserved data
-                for (count_1 = 0; count_1 < 5; count_1++)
+                for (i = 0; i < 5; i++)
                 {
                     len = bbuf.PopByte();
                     bbuf.SetPosition(bbuf.Position + len);
@@ -162,9 +162,9 @@ namespace QL2
                 len = bbuf.PopByte();
                 if (len > 0)
                 {
-                    for (count_1 = 0; count_1 < len; count_1++)
+                    for (i = 0; i < len; i++)
                     {
-                        pNASmanager = appMgrInfoDecode_1();
+                        pNASmanager = appMgrInfoDecode();
                         // flag latches the first match, so a later non-matching manager entry
                         // cannot clear found. The loop still runs so every entry is consumed.
                         if (flag)
@@ -191,13 +191,13 @@ namespace QL2
 
             // NIC Status Info Data
             len = bbuf.PopByte();
-            for (count_1 = 0; count_1 < len; count_1++)
+            for (i = 0; i < len; i++)
             {
                 ip = ethInfoDecode(found);
                 // Only the first NIC's address is recorded, and only for an accepted host.
-                if (found && count_1 == 0)
+                if (found && i == 0)
                 {
-                    addSbuf(ip, hn, isNas2);
+                    addHost(ip, hn, isNas2);
                 }
             }
         }
@@ -206,9 +206,9 @@ namespace QL2
         /// Decodes one manager entry and its nested lists. It returns true only when the vendor
         /// equals "proNAS" in any letter case.
         /// </summary>
-        public Boolean appMgrInfoDecode_1()
+        public Boolean appMgrInfoDecode()
         {
-            byte count_1, len, cnt;
+            byte i, len, cnt;
             String vendor = null;
             byte[] buffer;
             Boolean found = false;
@@ -246,9 +246,9 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);	        // install_path
 
             cnt = bbuf.PopByte();
-            for (count_1 = 0; count_1 < cnt; count_1++)
+            for (i = 0; i < cnt; i++)
             {
-                appMgrInfoDecode_2();
+                appInfoDecode();
             }
 
             // Each nested level ends with 3 reserved bytes, then a length-prefixed vendor_data
@@ -259,9 +259,9 @@ namespace QL2
             return found;
         }
 
-        public void appMgrInfoDecode_2()
+        public void appInfoDecode()
         {
-            byte count_1, len, cnt;
+            byte i, len, cnt;
 
             // name
             len = bbuf.PopByte();
@@ -282,9 +282,9 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);
 
             cnt = bbuf.PopByte();
-            for (count_1 = 0; count_1 < cnt; count_1++)
+            for (i = 0; i < cnt; i++)
             {
-                appMgrInfoDecode_3();
+                launchInfoDecode();
             }
 
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
@@ -292,9 +292,9 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data
         }
 
-        public void appMgrInfoDecode_3()
+        public void launchInfoDecode()
         {
-            byte count_1, len, cnt;
+            byte i, len, cnt;
 
             // launch path
             len = bbuf.PopByte();
@@ -315,9 +315,9 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);
 
             cnt = bbuf.PopByte();
-            for (count_1 = 0; count_1 < cnt; count_1++)
+            for (i = 0; i < cnt; i++)
             {
-                appMgrInfoDecode_4();
+                paramInfoDecode();
             }
 
             bbuf.SetPosition(bbuf.Position + 3);		    // reserved
@@ -325,9 +325,9 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);			// vendor_data
         }
 
-        public void appMgrInfoDecode_4()
+        public void paramInfoDecode()
         {
-            byte count_1, len, cnt;
+            byte i, len, cnt;
 
             // name
             len = bbuf.PopByte();
@@ -348,7 +348,7 @@ namespace QL2
             bbuf.SetPosition(bbuf.Position + len);
 
             cnt = bbuf.PopByte();
-            for (count_1 = 0; count_1 < cnt; count_1++)
+            for (i = 0; i < cnt; i++)
             {
             }
 
@@ -380,18 +380,18 @@ namespace QL2
             return ipaddr;
         }
 
-        String[] order;
+        String[] hosts;
         Int32 count;
 
-        public void addSbuf(String ip, String hn, Boolean b)
+        public void addHost(String ip, String hn, Boolean isNas2)
         {
-            Int32 count_1;
+            Int32 i;
             String htmp = null;
 
             htmp = ip + ":";
             htmp += hn;
             htmp += ":";
-            if (b)
+            if (isNas2)
             {
                 htmp += "2";
             }
@@ -401,9 +401,9 @@ namespace QL2
             }
             // Duplicates are matched ignoring case. Unfilled slots are null, and Equals returns
             // false for them.
-            for (count_1 = 0; count_1 < MAX_LISTS; count_1++)
+            for (i = 0; i < MAX_LISTS; i++)
             {
-                if (htmp.Equals(order[count_1],StringComparison.OrdinalIgnoreCase))
+                if (htmp.Equals(hosts[i],StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -413,7 +413,7 @@ namespace QL2
             {
                 return;
             }
-            order[count] = htmp;
+            hosts[count] = htmp;
             count++;
         }
     }
