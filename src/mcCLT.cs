@@ -23,7 +23,7 @@ namespace QL2
         public String IpAddr => localIpAddr;
         String T_CODES = "CyleRixMcasT";
 
-Int32 nas_ver = 1;
+        Int32 nas_ver = 1;
         public mcCLT(IPEndPoint clt_multiep, IPEndPoint clt_iep, Socket clt_ms)
         {
             // Keeps the last IPv4 address the host lists; IPv6 entries are skipped, and
@@ -32,11 +32,11 @@ Int32 nas_ver = 1;
             IPHostEntry ipEntry = Dns.GetHostEntry(localHostName);
             foreach (IPAddress addr in ipEntry.AddressList)
             {
-                if (( addr.AddressFamily).ToString() == (ProtocolFamily.InterNetworkV6).ToString())
+                if (addr.AddressFamily == AddressFamily.InterNetworkV6)
                 {
                     continue;
                 }
-                if (( addr.AddressFamily).ToString() == (ProtocolFamily.InterNetwork).ToString())
+                if (addr.AddressFamily == AddressFamily.InterNetwork)
                 {
                     localIpAddr = addr.ToString();
                 }
@@ -90,7 +90,7 @@ Int32 nas_ver = 1;
             bbuf.SetLength(0);
             nas_ver = 1;
             fill_NAS(nas_ver);
-            bbuf.PushByte(0, (byte)0x01);
+            bbuf.PushByte(0, 0x01);
 
             buf = bbuf.ToByteArray();
             ms.SendTo(buf, SocketFlags.None, multiep);
@@ -123,7 +123,7 @@ Int32 nas_ver = 1;
                 // Mach Type
                 String ad_mach_type = "x86";
                 // OS Name
-                String ad_os_ver = "Windows XP";
+                String ad_os_name = "Windows XP";
                 // OS Version
                 String ad_os_ver_num = "5.1";
 
@@ -143,8 +143,8 @@ Int32 nas_ver = 1;
                 bbuf.PushByte(Convert.ToByte(ad_mach_type.Length));
                 bbuf.PushByteArray(Encoding.ASCII.GetBytes(ad_mach_type));
 
-                bbuf.PushByte(Convert.ToByte(ad_os_ver.Length));
-                bbuf.PushByteArray(Encoding.ASCII.GetBytes(ad_os_ver));
+                bbuf.PushByte(Convert.ToByte(ad_os_name.Length));
+                bbuf.PushByteArray(Encoding.ASCII.GetBytes(ad_os_name));
 
                 bbuf.PushByte(Convert.ToByte(ad_os_ver_num.Length));
                 bbuf.PushByteArray(Encoding.ASCII.GetBytes(ad_os_ver_num));
