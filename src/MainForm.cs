@@ -116,9 +116,7 @@ namespace QL2
 		}
 		
 		private void catchIPList(){
-			ipTables = new string[nases_cnt];
-			// ipTables becomes the server's own array, and the array allocated on the line above
-			// is discarded. addNASBtn reads the first nases_cnt entries of it.
+			// ipTables is the server's own array; addNASBtn reads the first nases_cnt entries of it.
 			ipTables = dataSvr.IPS;
 		}
        	
@@ -126,7 +124,7 @@ namespace QL2
 			ipIndexes = new string[nases_cnt];
 			ipVers = new int[nases_cnt];
 			ipnamesBt = new Button[nases_cnt];
-			int ck, cl, cn;
+			int ck, cl;
 			string tempStr, tempV;
             Assembly assembly1 = Assembly.GetExecutingAssembly();
 			String resourceName1 = "QL2.tdev.png";
@@ -142,8 +140,7 @@ namespace QL2
 					connectIP = ipTables[i].Substring(0, ck);
 					cl = ipTables[i].IndexOf(":",ck+1);
 					connectName = ipTables[i].Substring(ck+1, cl-ck-1);
-					int itmp = ipTables[i].Length;
-					tempV = ipTables[i].Substring(cl+1, itmp-cl-1);
+					tempV = ipTables[i].Substring(cl+1);
 					ipIndexes[i] = connectIP;
 					tempStr = connectIP +"\n"+  connectName;
 					ipnamesBt[i] = new Button();
@@ -156,9 +153,8 @@ namespace QL2
 						ipVers[i] = 1;
 						ipnamesBt[i].Image = iconimg1;
 					}
-					cn = ipnamesBt[i].Image.Width + 120;
+					xBtn = ipnamesBt[i].Image.Width + 120;
 					yBtn = ipnamesBt[i].Image.Height + 10;
-					xBtn = cn;
 					ipnamesBt[i].Size = new System.Drawing.Size(xBtn, yBtn);
 					ipnamesBt[i].ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
 					ipnamesBt[i].Text = tempStr;
@@ -297,7 +293,6 @@ namespace QL2
 		private void AddComponent(Button[] ipBt, int cnt){
 			int tcount = MAX_COLS_PER_ROW;
 			int trcount = MAX_ROWS;
-			int size = cnt;
 			
 			this.nasbtn_tablelayoutpanel = new TableLayoutPanel();
 			this.status_label = new System.Windows.Forms.Label();
@@ -313,19 +308,19 @@ namespace QL2
 	        // Rows are rounded up only when the count is not a multiple of the column limit. For
 	        // example, 5 devices give 2 rows and 3 columns, 2 devices give 1 row and 2 columns,
 	        // and 6 devices keep MAX_ROWS (7).
-	        if(size % MAX_COLS_PER_ROW != 0){
-				trcount = (size / MAX_COLS_PER_ROW) + 1;
+	        if(cnt % MAX_COLS_PER_ROW != 0){
+				trcount = (cnt / MAX_COLS_PER_ROW) + 1;
 	        }
 			// With fewer devices than the column limit, the column count equals the device count,
 			// so zero devices give zero columns.
-			if((size / MAX_COLS_PER_ROW) > 0){
+			if((cnt / MAX_COLS_PER_ROW) > 0){
 				tcount = MAX_COLS_PER_ROW;
 			}else{
-				tcount = size;
+				tcount = cnt;
 			}
 			this.nasbtn_tablelayoutpanel.ColumnCount = tcount;
 			this.nasbtn_tablelayoutpanel.RowCount = trcount;
-			for(int i = 0; i < size; i++){
+			for(int i = 0; i < cnt; i++){
 				nasbtn_tablelayoutpanel.Controls.Add(ipBt[i]);
 			}
 			this.Controls.Add(this.nasbtn_tablelayoutpanel);
@@ -444,7 +439,6 @@ namespace QL2
 			str1.Append("/\" href=\"");
 			str1.Append(launchJNLP);
 			str1.Append("\">\n");
-			string stl1 = str1.ToString();
 			
 			str2.Append("<information>\n<title>proNAS v1.1</title>\n");
 			str2.Append("<vendor>Cylerix Technology Corp.</vendor>\n");
@@ -452,15 +446,12 @@ namespace QL2
 			str2.Append("<icon href=\"image/pronas_logo64.jpg\" width=\"32\" heigth=\"32\" />\n");
 			str2.Append("<description kind=\"short\">test v1.0</description>\n");
 			str2.Append("</information>\n");
-			string stl2 = str2.ToString();
 			
 			str3.Append("<security>\n<all-permissions />\n</security>\n");
-			string stl3 = str3.ToString();
 			
 			str4.Append("<resources>\n<j2se version=\"1.4+\" max-heap-size=\"96m\" />\n<jar href=\"lib/sroot.jar\" main=\"true\" />\n<jar href=\"lib/sjnlp.jar\" />\n");
 			str4.Append("<jar href=\"lib/sjdom.jar\" />\n<!--jar href=\"lib/sintegrator.jar\"/-->\n</resources>\n");
 			str4.Append("<resources os=\"Mac OS\">\n<j2se version=\"1.3+\" />\n</resources>\n");
-			string stl4 = str4.ToString();
 			
 			str5.Append("<application-desc main-class=\"com.cylerix.profamily.ProFamLauncher\">\n");
 			str5.Append("<argument>lib/org.jar;1211970296000</argument>\n<argument>lib/sproexplorer.jar;1211970298000</argument>\n");
@@ -470,18 +461,16 @@ namespace QL2
 			str5.Append("<argument>proNAS</argument>\n<!-- Resource ID -->\n<argument>title_bar.jpg</argument>\n<!-- Title bar file name -->\n");
 			str5.Append("<argument>0xE3F7E1</argument>\n<!-- Light Color -->\n<argument>0x2E8B57</argument>\n<!-- Base Color -->\n");
 			str5.Append("<argument>0x043502</argument>\n<!-- Dark Color -->\n<argument>cylerix</argument>\n<!-- Logo -->\n</application-desc>\n");
-			string stl5 = str5.ToString();
 			
 			str6.Append("</jnlp>\n");
-			string stl6 = str6.ToString();
 			
 			StreamWriter srjnlp = fa.CreateText();
-			srjnlp.WriteLine(stl1);
-			srjnlp.WriteLine(stl2);
-			srjnlp.WriteLine(stl3);
-			srjnlp.WriteLine(stl4);
-			srjnlp.WriteLine(stl5);
-			srjnlp.WriteLine(stl6);
+			srjnlp.WriteLine(str1);
+			srjnlp.WriteLine(str2);
+			srjnlp.WriteLine(str3);
+			srjnlp.WriteLine(str4);
+			srjnlp.WriteLine(str5);
+			srjnlp.WriteLine(str6);
 			srjnlp.Close();
 			return launchJNLP;
 		}
