@@ -10,7 +10,7 @@ using QL2.Stubs;
 
 namespace QL2.Tests
 {
-    // The jobs through the program as it starts: one MainForm, found devices announced by NasDevice.
+    // Discovery and connect through the program as it starts: one MainForm, found devices announced by NasDevice.
     [TestFixture, RequiresSTA]
     public class MainFormTests
     {
